@@ -352,6 +352,9 @@ namespace DynoSecurityHost
                             bool locked = false;
                             try {
                                 locked = mutex.WaitOne(2000);
+                                // Saving without the mutex could be undone by another process's
+                                // lease write, so a wait that runs out is answered as an error.
+                                if (!locked) throw new Exception("Coordination state is busy");
                                 // JavaScriptSerializer turns a JSON object into a
                                 // Dictionary<string, object>. Any other value leaves state null,
                                 // nothing is written, and the reply still has ok = true.
@@ -390,8 +393,9 @@ namespace DynoSecurityHost
 
                                 // Example: with the lease taken at 1,000,000 and ttlMs 110,000, a
                                 // grant comes at 1,110,000 or later. A denied request leaves the
-                                // file untouched.
-                                bool ok = (now - lastLeaseAt) >= ttlMs;
+                                // file untouched. No lease is granted while another process
+                                // holds the mutex.
+                                bool ok = locked && (now - lastLeaseAt) >= ttlMs;
                                 if (ok)
                                 {
                                     cached["hardwareId"] = hwId;
