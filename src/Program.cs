@@ -395,8 +395,8 @@ namespace DynoSecurityHost
                                 // grant comes at 1,110,000 or later. A denied request leaves the
                                 // file untouched. No lease is granted while another process
                                 // holds the mutex.
-                                bool ok = locked && (now - lastLeaseAt) >= ttlMs;
-                                if (ok)
+                                bool granted = locked && (now - lastLeaseAt) >= ttlMs;
+                                if (granted)
                                 {
                                     cached["hardwareId"] = hwId;
                                     cached["lastLeaseAt"] = now;
@@ -408,7 +408,7 @@ namespace DynoSecurityHost
                                 WriteNativeMessage(new
                                 {
                                     ok = true,
-                                    granted = ok,
+                                    granted = granted,
                                     tpmId = hwId,
                                     hardwareId = hwId,
                                     coordState = cached,
